@@ -50,6 +50,7 @@ namespace SeamUploader
                   MainViewModel.Environment = AwsEnvType.Experimental;
                }
             }
+            Title = ViewModel.Title;
          }
 
          Closing += (s, e) => WindowClosing(e);

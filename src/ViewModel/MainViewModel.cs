@@ -162,6 +162,7 @@ namespace SeamUploader.ViewModel
 
         public void OnLoaded()
         {
+            RaisePropertyChanged("UserName");
         }
 
         public string UploadProgressText { get; set; }

@@ -1,0 +1,9 @@
+namespace JalnebexCommon.Model
+{
+    public enum AwsEnvType
+    {
+        Production,
+        Development,
+        Experimental
+    }
+}

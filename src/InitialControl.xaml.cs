@@ -1,0 +1,10 @@
+namespace SeamUploader
+{
+   public partial class InitialControl
+   {
+      public InitialControl()
+      {
+         InitializeComponent();
+      }
+   }
+}

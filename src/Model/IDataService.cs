@@ -1,0 +1,6 @@
+namespace SeamUploader.Model
+{
+    public interface IDataService
+    {
+    }
+}
