@@ -182,7 +182,7 @@ namespace SeamUploader
 
          try
          {
-            var regex = new Regex(".*(\\d+\\.\\d+\\.\\d+\\.\\d+)");
+            var regex = new Regex("(\\d+\\.\\d+\\.\\d+\\.\\d+)");
             Match m = regex.Match(filename);
             if (m.Success && m.Groups.Count > 1)
             {

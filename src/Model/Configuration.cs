@@ -79,8 +79,6 @@ namespace SeamUploader.Model
                                         break;
                                 }
                             }
-                            // Changes only the in-memory app settings, not app.config on disk.
-                            ConfigurationManager.AppSettings["LogToAws"] = LogToAws.ToString();
                             ConfigFileExistsOnStartup = true;
                         }
                     }

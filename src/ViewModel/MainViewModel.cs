@@ -126,9 +126,9 @@ namespace SeamUploader.ViewModel
                 catch (Exception ex)
                 {
                     Log.Error("Error getting privacy policy accepted status", ex);
-                    // On failure the main window closes, but the method still continues with the
-                    // default false and returns true.
+                    // On failure the main window closes and the sign-in is refused.
                     Application.Current?.MainWindow?.Close();
+                    return false;
                 }
                 finally
                 {
