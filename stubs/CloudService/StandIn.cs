@@ -25,8 +25,9 @@ namespace CloudService
 
         public static void Main(string[] args)
         {
-            Start(args.Length > 0 ? args[0] : "http://127.0.0.1:5080/");
-            Console.WriteLine("NorvoRio cloud service stand-in listening on " + (args.Length > 0 ? args[0] : "http://127.0.0.1:5080/"));
+            var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:5080/";
+            Start(prefix);
+            Console.WriteLine("NorvoRio cloud service stand-in listening on " + prefix);
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -43,8 +44,13 @@ namespace CloudService
                     {
                         Handle(listener.GetContext());
                     }
-                    catch (HttpListenerException)
+                    catch (Exception ex)
                     {
+                        // After Stop, GetContext throws; that ends the loop quietly.
+                        if (listener.IsListening)
+                        {
+                            Console.Error.WriteLine(ex.Message);
+                        }
                     }
                 }
             }) { IsBackground = true }.Start();
