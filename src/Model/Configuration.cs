@@ -51,6 +51,7 @@ namespace SeamUploader.Model
                                 // Reload the default configuration and rewrite the file
                                 Log.Warn("Old configuration file format. Reinitializing from defaults.");
                                 LoadConfigFromSettings();
+                                sr.Close();
                                 Write();
                                 return;
                             }

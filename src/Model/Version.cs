@@ -39,8 +39,6 @@ namespace SeamUploader.Model
     public override bool Equals(object obj)
     {
       Version v = obj as Version;
-      // The cast to object keeps this null test from calling the overloaded ==, which reads fields
-      // from both operands.
       return (object)v != null && this == v;
     }
 
@@ -52,6 +50,8 @@ namespace SeamUploader.Model
 
     public static bool operator==(Version lhs, Version rhs)
     {
+      if ((object)lhs == null || (object)rhs == null)
+        return (object)lhs == (object)rhs;
       return rhs.Major == lhs.Major && rhs.Minor == lhs.Minor && rhs.Rev == lhs.Rev && rhs.RC == lhs.RC;
     }
 

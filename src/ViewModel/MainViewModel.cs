@@ -345,9 +345,11 @@ namespace SeamUploader.ViewModel
                     // The start point moves from 80 toward 100 by 1 per check; e.g. at check 10 it
                     // is 90 and the span passed on is 0.
                     var fileStatusStart = (percentAtStart + (100 - percentAtStart)*statusChecks/20);
-                    // The return value is ignored here, so a fatal status only takes effect later
-                    // through HandleFatalError.
-                    await GetFileUploadStatus(filesToUpload, fileSearchResultMap, (100 - fileStatusStart)/20, fileStatusStart);
+                    // A fatal status ends the upload; HandleFatalError then closes the program.
+                    if (!await GetFileUploadStatus(filesToUpload, fileSearchResultMap, (100 - fileStatusStart)/20, fileStatusStart))
+                    {
+                        return;
+                    }
                     allUploaded = fileSearchResultMap.All(kv =>
                         kv.Value == UploadStatus.FoundInDatabase
                         || kv.Value == UploadStatus.FoundInErrorFolder
@@ -396,13 +398,16 @@ namespace SeamUploader.ViewModel
                     }
                 }
 
-                // Deletes every file that was scanned, whatever its upload status.
+                // Deletes only the files that the service holds; failed and unconfirmed ones stay.
                 if (!_uploadCancelled && 
                     MessageBox.Show("Do you want to delete the seam files on " + driveName + "?", 
                     "Delete files", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) 
                     == MessageBoxResult.Yes)
                 {
-                    foreach (var file in filesToUpload)
+                    foreach (var file in filesToUpload.Where(file => fileSearchResultMap[file] == UploadStatus.FoundInDatabase
+                        || fileSearchResultMap[file] == UploadStatus.FoundInErrorFolder
+                        || fileSearchResultMap[file] == UploadStatus.FoundInIncomingFolder
+                        || fileSearchResultMap[file] == UploadStatus.UploadedSuccessfully))
                     {
                         try
                         {
@@ -541,7 +546,7 @@ namespace SeamUploader.ViewModel
                 {
                     var searchParams = GetFilenameForUpload(file);
                     // The service returns a numeric code that is cast straight to UploadStatus.
-                    var result = (UploadStatus)(int)await UrlUtils.GetDataFromUrl<long>(UrlInfo.GetSeamFileUploadUrl(Environment) + "?filename=" + searchParams + "&serial=" + GetSerialFromPath(file) + "&username=" + UserName + DataService.DevelopmentSearchQuery, null, true);
+                    var result = (UploadStatus)(int)await UrlUtils.GetDataFromUrl<long>(UrlInfo.GetSeamFileUploadUrl(Environment) + "?filename=" + System.Net.WebUtility.UrlEncode(searchParams) + "&serial=" + System.Net.WebUtility.UrlEncode(GetSerialFromPath(file)) + "&username=" + System.Net.WebUtility.UrlEncode(UserName) + DataService.DevelopmentSearchQuery, null, true);
                     Log.Debug($"Search result for {file}: {result}");
                     fileSearchResultMap[file] = result;
 
@@ -592,8 +597,8 @@ namespace SeamUploader.ViewModel
                 var dest = System.Net.WebUtility.UrlEncode("incoming");
                 var suffix = Model.DataService.DevelopmentSearchQuery;
 
-                return await UrlUtils.PutTextToUrl(UrlInfo.GetSeamFileUploadUrl(Environment) + "?username=" + username + "&serial=" + serial + "&dest=" + dest +
-                                                   "&filename=" + filenameWithSerial + "&upload=1" + suffix, "text/plain", null, text);
+                return await UrlUtils.PutTextToUrl(UrlInfo.GetSeamFileUploadUrl(Environment) + "?username=" + System.Net.WebUtility.UrlEncode(username) + "&serial=" + System.Net.WebUtility.UrlEncode(serial) + "&dest=" + dest +
+                                                   "&filename=" + System.Net.WebUtility.UrlEncode(filenameWithSerial) + "&upload=1" + suffix, "text/plain", null, text);
             }
             catch (Exception ex)
             {

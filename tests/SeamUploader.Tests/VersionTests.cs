@@ -23,6 +23,13 @@ namespace SeamUploader.Tests
             Assert.False(new Version("1.2.3.4") > new Version(1, 2, 3, 4));
         }
 
+        [Fact]
+        public void NullIsUnequal()
+        {
+            Assert.False(new Version("1.2.3.4") == null);
+            Assert.True(new Version("1.2.3.4") != null);
+        }
+
         [Theory]
         [InlineData("1.2.3")]
         [InlineData("1.x.3.4")]
