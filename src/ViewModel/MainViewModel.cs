@@ -404,10 +404,12 @@ namespace SeamUploader.ViewModel
                     "Delete files", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) 
                     == MessageBoxResult.Yes)
                 {
-                    foreach (var file in filesToUpload.Where(file => fileSearchResultMap[file] == UploadStatus.FoundInDatabase
-                        || fileSearchResultMap[file] == UploadStatus.FoundInErrorFolder
-                        || fileSearchResultMap[file] == UploadStatus.FoundInIncomingFolder
-                        || fileSearchResultMap[file] == UploadStatus.UploadedSuccessfully))
+                    foreach (var file in fileSearchResultMap.Where(kv =>
+                        kv.Value == UploadStatus.FoundInDatabase
+                        || kv.Value == UploadStatus.FoundInErrorFolder
+                        || kv.Value == UploadStatus.FoundInIncomingFolder
+                        || kv.Value == UploadStatus.UploadedSuccessfully
+                    ).Select(kv => kv.Key))
                     {
                         try
                         {
