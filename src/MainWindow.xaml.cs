@@ -79,8 +79,7 @@ namespace SeamUploader
          // are handed to the polling loop through the queue.
          if (_running)
          {
-            object retVal = e.NewEvent.Properties["DriveName"].Value;
-            _removableDriveQueue.Enqueue(retVal.ToString());
+            _removableDriveQueue.Enqueue(e.NewEvent.Properties["DriveName"].Value.ToString());
          }
       }
 
@@ -132,7 +131,7 @@ namespace SeamUploader
                         }
                         Task.Delay(250).Wait();
                      }
-                  }); ;
+                  });
       }
 
       private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -199,7 +198,7 @@ namespace SeamUploader
                   bool? result = dlg.ShowDialog();
                   // Only a true dialog result is acted on. Exit ends the process at once, so the
                   // remaining loading steps never run.
-                  if (result != null && (bool)result)
+                  if (result == true)
                   {
                      UpdateState state = dlg.UpdateState;
                      if (state == UpdateState.Continue)
@@ -216,13 +215,12 @@ namespace SeamUploader
          }
          catch (Exception ex)
          {
-            Log.Error($"Error attempting to check for new version", ex);
+            Log.Error("Error attempting to check for new version", ex);
          }
       }
 
       private static string GetLatestVersionFilename()
       {
-         string protocol = "https";
          try
          {
             using (WebClient wClient = new WebClient())
@@ -233,8 +231,8 @@ namespace SeamUploader
                                                @" Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
 
                // The environment may have been switched by /DEV or /EXP in the constructor.
-               string url = $"{protocol}://{UrlInfo.GetBaseInstallerUrl(MainViewModel.Environment)}" +
-                            $"/installers/UPL/current/current";
+               string url = $"https://{UrlInfo.GetBaseInstallerUrl(MainViewModel.Environment)}" +
+                            "/installers/UPL/current/current";
 
                Log.Debug("Checking for latest version at " + url);
                string filename = wClient.DownloadString(url);
