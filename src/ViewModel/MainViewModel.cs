@@ -546,9 +546,9 @@ namespace SeamUploader.ViewModel
                     (fileSearchResultMap[file] != UploadStatus.FoundInDatabase 
                     && fileSearchResultMap[file] != UploadStatus.UploadedSuccessfully))
                 {
-                    var searchParams = GetFilenameForUpload(file);
+                    var filenameWithSerial = GetFilenameForUpload(file);
                     // The service returns a numeric code that is cast straight to UploadStatus.
-                    var result = (UploadStatus)(int)await UrlUtils.GetDataFromUrl<long>(UrlInfo.GetSeamFileUploadUrl(Environment) + "?filename=" + System.Net.WebUtility.UrlEncode(searchParams) + "&serial=" + System.Net.WebUtility.UrlEncode(GetSerialFromPath(file)) + "&username=" + System.Net.WebUtility.UrlEncode(UserName) + DataService.DevelopmentSearchQuery, null, true);
+                    var result = (UploadStatus)await UrlUtils.GetDataFromUrl<long>(UrlInfo.GetSeamFileUploadUrl(Environment) + "?filename=" + WebUtility.UrlEncode(filenameWithSerial) + "&serial=" + WebUtility.UrlEncode(GetSerialFromPath(file)) + "&username=" + WebUtility.UrlEncode(UserName) + DataService.DevelopmentSearchQuery, null, true);
                     Log.Debug($"Search result for {file}: {result}");
                     fileSearchResultMap[file] = result;
 
@@ -596,11 +596,11 @@ namespace SeamUploader.ViewModel
             {
                 var text = File.ReadAllText(filename);
                 var filenameWithSerial = GetFilenameForUpload(filename);
-                var dest = System.Net.WebUtility.UrlEncode("incoming");
+                var dest = WebUtility.UrlEncode("incoming");
                 var suffix = Model.DataService.DevelopmentSearchQuery;
 
-                return await UrlUtils.PutTextToUrl(UrlInfo.GetSeamFileUploadUrl(Environment) + "?username=" + System.Net.WebUtility.UrlEncode(username) + "&serial=" + System.Net.WebUtility.UrlEncode(serial) + "&dest=" + dest +
-                                                   "&filename=" + System.Net.WebUtility.UrlEncode(filenameWithSerial) + "&upload=1" + suffix, "text/plain", null, text);
+                return await UrlUtils.PutTextToUrl(UrlInfo.GetSeamFileUploadUrl(Environment) + "?username=" + WebUtility.UrlEncode(username) + "&serial=" + WebUtility.UrlEncode(serial) + "&dest=" + dest +
+                                                   "&filename=" + WebUtility.UrlEncode(filenameWithSerial) + "&upload=1" + suffix, "text/plain", null, text);
             }
             catch (Exception ex)
             {
