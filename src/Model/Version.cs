@@ -38,8 +38,7 @@ namespace SeamUploader.Model
 
     public override bool Equals(object obj)
     {
-      Version v = obj as Version;
-      return (object)v != null && this == v;
+      return this == obj as Version;
     }
 
     public override int GetHashCode()
